@@ -1,0 +1,26 @@
+using System;
+using System.IO.Compression;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Timers;
+using System.Windows.Forms;
+using System.Security.Cryptography;
+using System.Diagnostics.Eventing.Reader;
+using System.Runtime.Remoting;
+using System.Net.Sockets;
+using System.ComponentModel.Design;
+using Newtonsoft.Json.Linq;
+using Newtonsoft.Json;
+using Timer = System.Timers.Timer;
+
+namespace CalmeNix
+{
+    internal static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.Run(new Form1());
+        }
+    }
+}
