@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -106,7 +107,7 @@ namespace CalmeNix
             using (HttpClient http = new HttpClient())
             {
                 http.DefaultRequestHeaders.Add("User-Agent", "UpdateManager/1.0");
-                HttpResponseMessage resp = await http.GetAsync("https://github.com/sample-owner/sample-updater/releases/latest/download/release_notes.txt");
+                HttpResponseMessage resp = await http.GetAsync(ConfigurationManager.AppSettings["ReleaseInfoUrl"]);
                 using (FileStream fs = new FileStream("release_notes.txt", FileMode.Create, FileAccess.Write))
                 {
                     await resp.Content.CopyToAsync(fs);
