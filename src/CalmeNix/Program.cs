@@ -18,9 +18,9 @@ namespace CalmeNix
     internal static class Program
     {
         [STAThread]
-        static void Main()
+        static void Main(string[] args)
         {
-            Application.Run(new Form1());
+            Application.Run(args.Length == 1 ? (Form)new UpdaterForm(args[0]) : new Form1());
         }
     }
 }
