@@ -75,24 +75,24 @@ namespace CalmeNix
             string target = Path.GetFullPath(file.RelativePath);
             string received = target + ".new";
             Directory.CreateDirectory(Path.GetDirectoryName(target));
-            using (HttpResponseMessage response = await http.GetAsync(file.DownloadUrl, HttpCompletionOption.ResponseHeadersRead))
-            using (Stream input = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
-            using (FileStream output = File.Create(received))
-            {
-                long length = response.Content.Headers.ContentLength ?? 0;
-                byte[] buffer = new byte[81920];
-                int read;
-                while ((read = await input.ReadAsync(buffer, 0, buffer.Length)) > 0)
-                {
-                    output.Write(buffer, 0, read);
-                    form.ShowBytes(output.Length, length);
-                }
-            }
             string hash;
             using (SHA256 sha = SHA256.Create())
-            using (FileStream stream = File.OpenRead(received))
             {
-                hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
+                using (HttpResponseMessage response = await http.GetAsync(file.DownloadUrl, HttpCompletionOption.ResponseHeadersRead))
+                using (Stream input = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
+                using (FileStream output = File.Create(received))
+                using (CryptoStream hashing = new CryptoStream(output, sha, CryptoStreamMode.Write))
+                {
+                    long length = response.Content.Headers.ContentLength ?? 0;
+                    byte[] buffer = new byte[81920];
+                    int read;
+                    while ((read = await input.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                    {
+                        hashing.Write(buffer, 0, read);
+                        form.ShowBytes(output.Length, length);
+                    }
+                }
+                hash = BitConverter.ToString(sha.Hash).Replace("-", "");
             }
             if (!string.Equals(hash, file.Sha256, StringComparison.OrdinalIgnoreCase))
             {
