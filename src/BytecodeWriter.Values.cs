@@ -115,8 +115,8 @@ public partial class BytecodeWriter
     }
 
     /// <summary>
-    /// The full 128-bit product of two 64-bit integers: High holds the truncated 64-bit result and
-    /// Low the upper 64 bits.
+    /// The full 128-bit product of two 64-bit integers: Low holds the truncated 64-bit result and
+    /// High the upper 64 bits.
     /// </summary>
     private sealed class WideInteger
     {
@@ -136,8 +136,8 @@ public partial class BytecodeWriter
 
         private void Split(BigInteger product)
         {
-            High = (ulong)(product & ulong.MaxValue);
-            Low = (ulong)(long)(product >> 64);
+            Low = (ulong)(product & ulong.MaxValue);
+            High = (ulong)(long)(product >> 64);
         }
     }
 

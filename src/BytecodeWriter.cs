@@ -279,9 +279,9 @@ public partial class BytecodeWriter
                 ulong b = right.ToUInt64();
                 WideInteger product = new WideInteger();
                 product.MultiplyWide(a, b);
-                // The result comes from High. In unsigned mode any nonzero Low marks overflow.
-                Int64Value result = new Int64Value((long)product.High);
-                if (product.Low != 0)
+                // The result comes from Low. In unsigned mode any nonzero High marks overflow.
+                Int64Value result = new Int64Value((long)product.Low);
+                if (product.High != 0)
                 {
                     result.SetDepth(4);
                 }
@@ -291,11 +291,11 @@ public partial class BytecodeWriter
             long y = right.ToInt64();
             WideInteger signedProduct = new WideInteger();
             signedProduct.MultiplySigned(x, y);
-            Int64Value signedResult = new Int64Value((long)signedProduct.High);
-            // In signed mode Low must equal the sign fill of High: 0 when High is non-negative, -1
+            Int64Value signedResult = new Int64Value((long)signedProduct.Low);
+            // In signed mode High must equal the sign fill of Low: 0 when Low is non-negative, -1
             // when it is negative. Any other value marks overflow.
-            long expected = (long)signedProduct.High >= 0 ? 0 : -1;
-            if ((long)signedProduct.Low != expected)
+            long expected = (long)signedProduct.Low >= 0 ? 0 : -1;
+            if ((long)signedProduct.High != expected)
             {
                 signedResult.SetDepth(2);
             }
