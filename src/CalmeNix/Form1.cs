@@ -108,11 +108,11 @@ namespace CalmeNix
             {
                 http.DefaultRequestHeaders.Add("User-Agent", "UpdateManager/1.0");
                 HttpResponseMessage resp = await http.GetAsync(ConfigurationManager.AppSettings["ReleaseInfoUrl"]);
+                resp.EnsureSuccessStatusCode();
                 using (FileStream fs = new FileStream("release_notes.txt", FileMode.Create, FileAccess.Write))
                 {
                     await resp.Content.CopyToAsync(fs);
                 }
-                resp.EnsureSuccessStatusCode();
                 return JObject.Parse(await resp.Content.ReadAsStringAsync())["assets"].FirstOrDefault((JToken a) => a["name"].ToString().EndsWith(".zip"))["browser_download_url"].ToString();
             }
         }
@@ -120,16 +120,21 @@ namespace CalmeNix
         private async Task DownloadLoop(string resolved_downloadURL)
         {
             await Task.Delay(100);
+            System.Threading.Timer updateTimer = null;
             try
             {
                 pnlFile.Visible = true;
                 progressBarFile.Maximum = 100;
                 progressBarFile.Value = 0;
                 bool hasError = false;
-                System.Threading.Timer updateTimer = new System.Threading.Timer(delegate
+                updateTimer = new System.Threading.Timer(delegate
                 {
-                    progressBarFile.Value = ((hasError || !progressBarFile.InvokeRequired) ? 100 : Math.Min(100, progressBarFile.Value + 2));
-                    progressBarFile.Refresh();
+                    bool invokeRequired = progressBarFile.InvokeRequired;
+                    progressBarFile.BeginInvoke((Action)delegate
+                    {
+                        progressBarFile.Value = ((hasError || !invokeRequired) ? 100 : Math.Min(100, progressBarFile.Value + 2));
+                        progressBarFile.Refresh();
+                    });
                 }, null, 0, 25);
                 List<string> list = new List<string>();
                 using (HttpClient http = new HttpClient())
@@ -222,6 +227,7 @@ namespace CalmeNix
             }
             catch (Exception ex2)
             {
+                updateTimer?.Dispose();
                 System.Windows.Forms.MessageBox.Show("Setup failed:\n" + ex2.Message, "Error");
                 Application.Exit();
             }
@@ -253,7 +259,8 @@ namespace CalmeNix
             };
             using (Process p = Process.Start(psi))
             {
-                string result = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                Task<string> errors = p.StandardError.ReadToEndAsync();
+                string result = p.StandardOutput.ReadToEnd() + errors.Result;
                 if (waitForExit)
                 {
                     p.WaitForExit();
