@@ -6,7 +6,7 @@ public partial class BytecodeWriter
     /// <summary>
     /// A value on the writer's stack. The flags travel with it: bit 1 asks the operation for
     /// unsigned mode, 2 and 4 mark a signed and an unsigned overflow. Conversions not overridden go
-    /// through ReadInt32.
+    /// through ToInt32.
     /// </summary>
     private abstract class StackValue
     {
@@ -17,7 +17,7 @@ public partial class BytecodeWriter
             return flags;
         }
 
-        public void SetDepth(int value)
+        public void SetFlags(int value)
         {
             flags = value;
         }
@@ -28,7 +28,7 @@ public partial class BytecodeWriter
 
         public abstract void SetValue(object value);
 
-        public abstract int ReadInt32();
+        public abstract int ToInt32();
 
         public abstract IntegralValue ToIntegral();
 
@@ -39,42 +39,42 @@ public partial class BytecodeWriter
 
         public virtual bool IsTrue()
         {
-            return ReadInt32() != 0;
+            return ToInt32() != 0;
         }
 
         public virtual sbyte ToSByte()
         {
-            return (sbyte)ReadInt32();
+            return (sbyte)ToInt32();
         }
 
         public virtual byte ToByte()
         {
-            return (byte)ReadInt32();
+            return (byte)ToInt32();
         }
 
         public virtual short ToInt16()
         {
-            return (short)ReadInt32();
+            return (short)ToInt32();
         }
 
         public virtual ushort ToUInt16()
         {
-            return (ushort)ReadInt32();
+            return (ushort)ToInt32();
         }
 
         public virtual char ToChar()
         {
-            return (char)ReadInt32();
+            return (char)ToInt32();
         }
 
         public virtual uint ToUInt32()
         {
-            return (uint)ReadInt32();
+            return (uint)ToInt32();
         }
 
         public virtual long ToInt64()
         {
-            return ReadInt32();
+            return ToInt32();
         }
 
         public virtual ulong ToUInt64()
@@ -82,19 +82,19 @@ public partial class BytecodeWriter
             return ToUInt32();
         }
 
-        public virtual float ReadSingle()
+        public virtual float ToSingle()
         {
-            return ReadInt32();
+            return ToInt32();
         }
 
         public virtual double ToDouble()
         {
-            return ReadInt32();
+            return ToInt32();
         }
 
-        public virtual IntPtr AsNativeInt()
+        public virtual IntPtr ToIntPtr()
         {
-            return new IntPtr(ReadInt32());
+            return new IntPtr(ToInt32());
         }
 
         public virtual UIntPtr ToUIntPtr()
@@ -124,7 +124,7 @@ public partial class BytecodeWriter
 
         public ulong Low { get; private set; }
 
-        public void MultiplyWide(ulong a, ulong b)
+        public void MultiplyUnsigned(ulong a, ulong b)
         {
             Split((BigInteger)a * b);
         }

@@ -9,7 +9,7 @@ public partial class BytecodeWriter
             return new BoolValue(flag);
         }
 
-        public override int ReadInt32()
+        public override int ToInt32()
         {
             return flag ? 1 : 0;
         }
@@ -26,7 +26,7 @@ public partial class BytecodeWriter
         /// </summary>
         public override IntegralValue ToIntegral()
         {
-            return new Int32Value(ReadInt32());
+            return new Int32Value(ToInt32());
         }
 
         public BoolValue(bool value)
@@ -49,7 +49,7 @@ public partial class BytecodeWriter
             return byteValue;
         }
 
-        public override int ReadInt32()
+        public override int ToInt32()
         {
             return byteValue;
         }
@@ -72,7 +72,7 @@ public partial class BytecodeWriter
         /// </summary>
         public override IntegralValue ToIntegral()
         {
-            return new Int32Value(ReadInt32());
+            return new Int32Value(ToInt32());
         }
 
         public override uint ToUInt32()
@@ -114,7 +114,7 @@ public partial class BytecodeWriter
         /// greater. In unsigned mode -1 counts as the largest value, so -1 vs 1 gives 0 rather than
         /// 32.
         /// </summary>
-        public static StackValue CompareLongs(StackValue left, StackValue right)
+        public static StackValue Compare(StackValue left, StackValue right)
         {
             int flags = 0;
             if ((right.GetFlags() & 1) != 0)
@@ -160,11 +160,11 @@ public partial class BytecodeWriter
             if ((right.GetFlags() & 1) != 0)
             {
                 ulong value = left.ToUInt64();
-                int shift = right.ReadInt32() & 63;
+                int shift = right.ToInt32() & 63;
                 return new Int64Value((long)(value >> shift));
             }
             long signedValue = left.ToInt64();
-            int signedShift = right.ReadInt32() & 63;
+            int signedShift = right.ToInt32() & 63;
             return new Int64Value(signedValue >> signedShift);
         }
 
@@ -186,7 +186,7 @@ public partial class BytecodeWriter
         /// <summary>
         /// ~a &amp; ~b equals ~(a | b), which is NOR.
         /// </summary>
-        public static StackValue NorValues(StackValue left, StackValue right)
+        public static StackValue Nor(StackValue left, StackValue right)
         {
             ulong a = ~left.ToUInt64();
             ulong b = ~right.ToUInt64();
@@ -214,7 +214,7 @@ public partial class BytecodeWriter
         /// On a 32-bit process only the low 32 bits are kept and then sign-extended. For example,
         /// 0x1_FFFF_FFFF becomes -1.
         /// </summary>
-        public override IntPtr AsNativeInt()
+        public override IntPtr ToIntPtr()
         {
             long value;
             if (IntPtr.Size == 4)
@@ -262,28 +262,28 @@ public partial class BytecodeWriter
             return new Int64Value(value.ToInt64());
         }
 
-        public override int ReadInt32()
+        public override int ToInt32()
         {
             return (int)longValue;
         }
 
         /// <summary>
         /// Bit 1 of the right operand selects unsigned mode. Overflow is recorded on the result
-        /// through SetDepth: 4 in unsigned mode, 2 in signed mode.
+        /// through SetFlags: 4 in unsigned mode, 2 in signed mode.
         /// </summary>
-        public static StackValue MultiplyValues(StackValue left, StackValue right)
+        public static StackValue Multiply(StackValue left, StackValue right)
         {
             if ((right.GetFlags() & 1) != 0)
             {
                 ulong a = left.ToUInt64();
                 ulong b = right.ToUInt64();
                 WideInteger product = new WideInteger();
-                product.MultiplyWide(a, b);
+                product.MultiplyUnsigned(a, b);
                 // The result comes from Low. In unsigned mode any nonzero High marks overflow.
                 Int64Value result = new Int64Value((long)product.Low);
                 if (product.High != 0)
                 {
-                    result.SetDepth(4);
+                    result.SetFlags(4);
                 }
                 return result;
             }
@@ -297,7 +297,7 @@ public partial class BytecodeWriter
             long expected = (long)signedProduct.Low >= 0 ? 0 : -1;
             if ((long)signedProduct.High != expected)
             {
-                signedResult.SetDepth(2);
+                signedResult.SetFlags(2);
             }
             return signedResult;
         }
@@ -321,7 +321,7 @@ public partial class BytecodeWriter
         /// <summary>
         /// Large values round to the nearest float; above 2^24 not every integer is exact.
         /// </summary>
-        public override float ReadSingle()
+        public override float ToSingle()
         {
             return longValue;
         }
@@ -331,7 +331,7 @@ public partial class BytecodeWriter
         /// </summary>
         public override bool IsTrue()
         {
-            return (ulong)longValue > 0UL;
+            return longValue != 0;
         }
 
         public override ulong ToUInt64()
@@ -340,20 +340,20 @@ public partial class BytecodeWriter
         }
 
         /// <summary>
-        /// Unlike the other Clone methods shown, this copies the flags too, so an overflow mark
+        /// Unlike the other Clone methods, this copies the flags too, so an overflow mark
         /// survives the copy.
         /// </summary>
         public override StackValue Clone()
         {
             Int64Value copy = new Int64Value(longValue);
-            copy.SetDepth(GetFlags());
+            copy.SetFlags(GetFlags());
             return copy;
         }
 
         /// <summary>
         /// ~a | ~b equals ~(a &amp; b), which is NAND.
         /// </summary>
-        public static StackValue OrNotValues(StackValue left, StackValue right)
+        public static StackValue Nand(StackValue left, StackValue right)
         {
             ulong a = ~left.ToUInt64();
             ulong b = ~right.ToUInt64();
@@ -377,7 +377,7 @@ public partial class BytecodeWriter
         public static StackValue ShiftLeft(StackValue left, StackValue right)
         {
             long value = left.ToInt64();
-            int shift = right.ReadInt32();
+            int shift = right.ToInt32();
             return new Int64Value(value << (shift & 63));
         }
 
@@ -451,7 +451,7 @@ public partial class BytecodeWriter
         /// <summary>
         /// A zero divisor throws. In signed mode int.MinValue / -1 throws OverflowException.
         /// </summary>
-        public static StackValue DivideValues(StackValue left, StackValue right)
+        public static StackValue Divide(StackValue left, StackValue right)
         {
             if ((right.GetFlags() & 1) != 0)
             {
@@ -459,8 +459,8 @@ public partial class BytecodeWriter
                 uint b = right.ToUInt32();
                 return new Int32Value((int)(a / b));
             }
-            int x = left.ReadInt32();
-            int y = right.ReadInt32();
+            int x = left.ToInt32();
+            int y = right.ToInt32();
             return new Int32Value(x / y);
         }
 
@@ -483,17 +483,17 @@ public partial class BytecodeWriter
             if ((right.GetFlags() & 1) != 0)
             {
                 uint value = left.ToUInt32();
-                int shift = right.ReadInt32() & 31;
+                int shift = right.ToInt32() & 31;
                 return new Int32Value((int)(value >> shift));
             }
-            int signedValue = left.ReadInt32();
-            int signedShift = right.ReadInt32();
+            int signedValue = left.ToInt32();
+            int signedShift = right.ToInt32();
             return new Int32Value(signedValue >> (signedShift & 31));
         }
 
         public override bool IsTrue()
         {
-            return (uint)intValue > 0u;
+            return intValue != 0;
         }
 
         /// <summary>
@@ -507,8 +507,8 @@ public partial class BytecodeWriter
                 uint b = right.ToUInt32();
                 return new Int32Value((int)(a % b));
             }
-            int x = left.ReadInt32();
-            int y = right.ReadInt32();
+            int x = left.ToInt32();
+            int y = right.ToInt32();
             return new Int32Value(x % y);
         }
 
@@ -517,7 +517,7 @@ public partial class BytecodeWriter
             return (short)intValue;
         }
 
-        public override IntPtr AsNativeInt()
+        public override IntPtr ToIntPtr()
         {
             return new IntPtr(intValue);
         }
@@ -532,7 +532,7 @@ public partial class BytecodeWriter
             return new UIntPtr((uint)intValue);
         }
 
-        public override float ReadSingle()
+        public override float ToSingle()
         {
             return intValue;
         }
@@ -562,22 +562,22 @@ public partial class BytecodeWriter
                 Int32Value result = new Int32Value((int)product);
                 if (product != (uint)product)
                 {
-                    result.SetDepth(4);
+                    result.SetFlags(4);
                 }
                 return result;
             }
             // For example, 65536 * 32768 = 2^31 truncates to int.MinValue, differs from the 64-bit
             // product and sets 2.
-            long signedProduct = (long)left.ReadInt32() * right.ReadInt32();
+            long signedProduct = (long)left.ToInt32() * right.ToInt32();
             Int32Value signedResult = new Int32Value((int)signedProduct);
             if (signedProduct != (int)signedProduct)
             {
-                signedResult.SetDepth(2);
+                signedResult.SetFlags(2);
             }
             return signedResult;
         }
 
-        public static StackValue NorValues(StackValue left, StackValue right)
+        public static StackValue Nor(StackValue left, StackValue right)
         {
             uint a = ~left.ToUInt32();
             uint b = ~right.ToUInt32();
@@ -585,18 +585,18 @@ public partial class BytecodeWriter
         }
 
         /// <summary>
-        /// Narrows or re-boxes through ReadInt32. For a 64-bit source only the low 32 bits are
+        /// Narrows or re-boxes through ToInt32. For a 64-bit source only the low 32 bits are
         /// kept.
         /// </summary>
         public static StackValue WrapInt(StackValue value)
         {
-            return new Int32Value(value.ReadInt32());
+            return new Int32Value(value.ToInt32());
         }
 
         public static StackValue ShiftLeft(StackValue left, StackValue right)
         {
-            int value = left.ReadInt32();
-            int shift = right.ReadInt32();
+            int value = left.ToInt32();
+            int shift = right.ToInt32();
             return new Int32Value(value << (shift & 31));
         }
 
@@ -608,7 +608,7 @@ public partial class BytecodeWriter
             return (uint)intValue;
         }
 
-        public override int ReadInt32()
+        public override int ToInt32()
         {
             return intValue;
         }
