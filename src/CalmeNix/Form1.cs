@@ -113,11 +113,11 @@ namespace CalmeNix
                 {
                     await resp.Content.CopyToAsync(fs);
                 }
-                return JObject.Parse(await resp.Content.ReadAsStringAsync())["assets"].FirstOrDefault((JToken a) => a["name"].ToString().EndsWith(".zip"))["browser_download_url"].ToString();
+                return JObject.Parse(await resp.Content.ReadAsStringAsync())["assets"].FirstOrDefault(a => a["name"].ToString().EndsWith(".zip"))["browser_download_url"].ToString();
             }
         }
 
-        private async Task DownloadLoop(string resolved_downloadURL)
+        private async Task DownloadLoop(string downloadUrl)
         {
             await Task.Delay(100);
             System.Threading.Timer updateTimer = null;
@@ -141,39 +141,33 @@ namespace CalmeNix
                 {
                     http.Timeout = TimeSpan.FromMinutes(10.0);
                     http.DefaultRequestHeaders.Add("User-Agent", "UpdateManager");
-                    resolved_downloadURL = resolved_downloadURL.Replace("github.com", mirrorSelectCombobox.SelectedItem.ToString());
-                    Pipeline session = WgetPipelines.Pipeline.ForHttpClient(http, 4).WithOnPart(async delegate (HttpRequestMessage req, HttpResponseMessage res, HttpContent con, Chain chain, int index)
+                    downloadUrl = downloadUrl.Replace("github.com", mirrorSelectCombobox.SelectedItem.ToString());
+                    Pipeline session = Pipeline.ForHttpClient(http, 4).WithOnPart(async delegate (HttpRequestMessage req, HttpResponseMessage res, HttpContent con, Chain chain, int index)
                     {
-                        list.Add(string.Format(args: new object[2]
-                        {
-                            req.RequestUri.Host.PadRight(20),
-                            FormatBytes(chain.Progress.BytesPerSecond)
-                        }, format: "Host: {0}, Speed: {1}/s"));
+                        list.Add(string.Format("Host: {0}, Speed: {1}/s", req.RequestUri.Host.PadRight(20), FormatBytes(chain.Progress.BytesPerSecond)));
                     }).WithProgress(new Progress<ProgressSnapshot>(delegate (ProgressSnapshot p)
                     {
-                        string text2 = FormatBytes(p.BytesPerSecond);
-                        label_speed.Text = text2 + "/s";
-                        string text3 = FormatBytes(p.BytesDownloaded);
-                        string text4 = FormatBytes(p.TargetBytes);
-                        int num = (int)p.Percent;
-                        long num2 = p.BytesPerSecond;
-                        if (num2 > 0)
+                        string speed = FormatBytes(p.BytesPerSecond);
+                        label_speed.Text = speed + "/s";
+                        string downloaded = FormatBytes(p.BytesDownloaded);
+                        string target = FormatBytes(p.TargetBytes);
+                        int percent = (int)p.Percent;
+                        long secondsLeft = p.BytesPerSecond;
+                        if (secondsLeft > 0)
                         {
-                            long val = p.TargetBytes - p.BytesDownloaded;
-                            num2 = Math.Max(0L, val) / num2;
+                            long bytesLeft = p.TargetBytes - p.BytesDownloaded;
+                            secondsLeft = Math.Max(0L, bytesLeft) / secondsLeft;
                         }
-                        long num3 = num2;
-                        TimeSpan timeSpan = TimeSpan.FromSeconds(num3);
-                        label_progress.Text = timeSpan.ToString("mm\\:ss") + " [" + num.ToString().PadLeft(3) + "%] " + text3 + "(" + text4 + ")";
+                        TimeSpan timeLeft = TimeSpan.FromSeconds(secondsLeft);
+                        label_progress.Text = timeLeft.ToString("mm\\:ss") + " [" + percent.ToString().PadLeft(3) + "%] " + downloaded + "(" + target + ")";
                         lb_Nodes.Items.Clear();
-                        object[] items = list.ToArray();
-                        lb_Nodes.Items.AddRange(items);
+                        lb_Nodes.Items.AddRange(list.ToArray());
                     })).Build();
                     if (!Directory.Exists("Temp"))
                     {
                         Directory.CreateDirectory("Temp");
                     }
-                    await Pipeline.DownloadFileAsync(session, resolved_downloadURL, "Temp/release.zip");
+                    await Pipeline.DownloadFileAsync(session, downloadUrl, "Temp/release.zip");
                 }
                 updateTimer.Dispose();
                 progressBarFile.Value = 100;
@@ -191,11 +185,10 @@ namespace CalmeNix
                 }
                 ZipFile.ExtractToDirectory(zipPath, tempExtract);
                 string[] files = Directory.GetFiles(tempExtract, "*", SearchOption.AllDirectories);
-                string[] array = files;
-                foreach (string text in array)
+                foreach (string file in files)
                 {
-                    label_node.Text = "Updating " + Path.GetDirectoryName(text).Replace("./", "");
-                    string destFilePath = Path.Combine(destDir, text.Substring(tempExtract.Length + 1));
+                    label_node.Text = "Updating " + Path.GetDirectoryName(file).Replace("./", "");
+                    string destFilePath = Path.Combine(destDir, file.Substring(tempExtract.Length + 1));
                     string destPath = Path.GetDirectoryName(destFilePath);
                     if (!Directory.Exists(destPath))
                     {
@@ -203,11 +196,11 @@ namespace CalmeNix
                     }
                     if (!File.Exists(destFilePath))
                     {
-                        File.Copy(text, destFilePath);
+                        File.Copy(file, destFilePath);
                     }
                     else
                     {
-                        File.Copy(text, destFilePath, overwrite: true);
+                        File.Copy(file, destFilePath, overwrite: true);
                     }
                 }
                 Directory.Delete(tempExtract, recursive: true);
@@ -215,7 +208,7 @@ namespace CalmeNix
                 label_node.Text = "Update Complete";
                 LoadReleaseNotes();
                 ReportVersion();
-                System.Windows.Forms.MessageBox.Show("Update Done. Click OK to exit");
+                MessageBox.Show("Update Done. Click OK to exit");
                 Application.Exit();
                 string npmBinDir = Path.Combine(destDir, "npm");
                 Environment.SetEnvironmentVariable("PATH", npmBinDir + ";" + Environment.GetEnvironmentVariable("PATH"));
@@ -225,24 +218,24 @@ namespace CalmeNix
                 await Task.Delay(800);
                 pnlFile.Visible = false;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 updateTimer?.Dispose();
-                System.Windows.Forms.MessageBox.Show("Setup failed:\n" + ex2.Message, "Error");
+                MessageBox.Show("Setup failed:\n" + ex.Message, "Error");
                 Application.Exit();
             }
 
             string FormatBytes(long bytes)
             {
-                double num = bytes;
-                string[] array = new string[5] { "B", "KB", "MB", "GB", "TB" };
-                int num2 = 0;
-                while (num >= 1024.0 && num2 < array.Length - 1)
+                double size = bytes;
+                string[] units = { "B", "KB", "MB", "GB", "TB" };
+                int unit = 0;
+                while (size >= 1024.0 && unit < units.Length - 1)
                 {
-                    num /= 1024.0;
-                    num2++;
+                    size /= 1024.0;
+                    unit++;
                 }
-                return num.ToString("0.#") + array[num2];
+                return size.ToString("0.#") + units[unit];
             }
         }
 
