@@ -63,7 +63,7 @@ namespace CalmeNix
             {
                 instruction = StartupInstruction.Load(instructionPath);
             }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is Newtonsoft.Json.JsonException)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
             {
                 statusLabel.Text = "Cannot read the instruction " + instructionPath + ": " + ex.Message;
                 closeButton.Enabled = true;
